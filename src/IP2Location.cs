@@ -43,6 +43,7 @@ namespace IP2LocationDownloader
             string DBCode;
             string FilePath;
             string UpTime;
+            string BaseURL;
             string UpDay;
             using (var key = CreateOrOpenSub())
             {
@@ -56,6 +57,7 @@ namespace IP2LocationDownloader
                 DBCode = key.GetValue("DatabaseCode").ToString();
                 FilePath = key.GetValue("FilePath").ToString();
                 UpTime = key.GetValue("UpdateTime").ToString();
+                BaseURL = key.GetValue("DownloadURL", "https://www.ip2location.com/download/").ToString();
                 // Padded to two digits so the day matches the "dd" format below, e.g. 5 becomes
                 // "05".
                 UpDay = key.GetValue("UpdateDay").ToString().PadLeft(2, '0');
@@ -78,7 +80,7 @@ namespace IP2LocationDownloader
                     // it is cleared.
                     key.SetValue("Downloading", true);
                 }
-                string DBURL = "https://www.ip2location.com/download/?token=" + Token + "&file=" + DBCode;
+                string DBURL = BaseURL + "?token=" + Token + "&file=" + DBCode;
                 string FileName = DBCode + ".zip";
                 string DLFile = Path.Combine(FilePath, FileName);
                 using (var wc = new WebClient())

@@ -43,6 +43,7 @@ namespace IP2LocationDownloader
             string DBCode;
             string FilePath;
             string UpTime;
+            string BaseURL;
             using (var key = CreateOrOpenSub())
             {
                 DownloadCounter = Conversions.ToInteger(key.GetValue("DownloadCounter"));
@@ -53,6 +54,7 @@ namespace IP2LocationDownloader
                 DBCode = key.GetValue("DatabaseCode").ToString();
                 FilePath = key.GetValue("FilePath").ToString();
                 UpTime = key.GetValue("UpdateTime").ToString();
+                BaseURL = key.GetValue("DownloadURL", "https://www.ip2location.com/download/").ToString();
             }
             // Skips the run when a download is in progress or it is before UpdateTime. Past
             // UpdateTime it also skips if the last status was Success and under 24 hours have
@@ -74,7 +76,7 @@ namespace IP2LocationDownloader
                     // throws, the flag stays true and later runs are skipped.
                     key.SetValue("Downloading", true);
                 }
-                string DBURL = "https://www.ip2location.com/download/?token=" + Token + "&file=" + DBCode;
+                string DBURL = BaseURL + "?token=" + Token + "&file=" + DBCode;
                 string FileName = DBCode + ".zip";
                 string DLFile = Path.Combine(FilePath, FileName);
                 using (var wc = new WebClient())
