@@ -25,19 +25,18 @@ namespace IP2LocationDownloader.Tests
         protected TestBase()
         {
             Registry.LocalMachine.DeleteSubKeyTree(BaseKey, false);
-            foreach (var job in new[] { "IP2Location", "IP2Proxy" })
-            {
-                File.Delete(LogPath(job));
-                Directory.CreateDirectory(Folder(job));
-            }
             Directory.CreateDirectory(Path.Combine(Root, "server"));
             // Random bytes, so that the archive stays over the jobs' 10 KB floor once compressed.
             var data = new byte[20000];
             new Random().NextBytes(data);
             foreach (var job in new[] { "IP2Location", "IP2Proxy" })
+            {
+                File.Delete(LogPath(job));
+                Directory.CreateDirectory(Folder(job));
                 using (var zip = ZipFile.Open(Path.Combine(Root, "server", Code(job) + ".zip"), ZipArchiveMode.Create))
                 using (var entry = zip.CreateEntry(Code(job) + ".CSV").Open())
                     entry.Write(data, 0, data.Length);
+            }
             var port = new TcpListener(IPAddress.Loopback, 0);
             port.Start();
             Url = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/download/";
