@@ -76,65 +76,77 @@ namespace IP2LocationDownloader
                 {
                     key.SetValue("DownloadCounter", DownloadCounter);
                     // Marked before the download begins so a later tick skips this job. If
-                    // anything below throws, the flag stays true and later runs are skipped until
-                    // it is cleared.
+                    // anything below throws, the run is marked Failed and the flag cleared before
+                    // the exception goes on.
                     key.SetValue("Downloading", true);
                 }
-                string DBURL = BaseURL + "?token=" + Token + "&file=" + DBCode;
-                string FileName = DBCode + ".zip";
-                string DLFile = Path.Combine(FilePath, FileName);
-                using (var wc = new WebClient())
+                try
                 {
-                    wc.DownloadFile(DBURL, DLFile);
+                    string DBURL = BaseURL + "?token=" + Token + "&file=" + DBCode;
+                    string FileName = DBCode + ".zip";
+                    string DLFile = Path.Combine(FilePath, FileName);
+                    using (var wc = new WebClient())
+                    {
+                        wc.DownloadFile(DBURL, DLFile);
+                    }
+                    var fi = new FileInfo(DLFile);
+                    // Size in kilobytes, rounded: a 9,400-byte file gives 9 and fails, while 9,500
+                    // bytes gives 10 and passes.
+                    int dlFileSize = checked((int)Math.Round(fi.Length / (double)1000));
+                    // A file under about 10 KB is treated as a failed download rather than a database
+                    // archive.
+                    if (dlFileSize < 10)
+                    {
+                        Log.WriteIP2LocationLog("IP2Location download failed.");
+                        using (var key = CreateOrOpenSub())
+                        {
+                            key.SetValue("DownloadCounter", DownloadCounter);
+                            key.SetValue("Status", "Failed");
+                            key.SetValue("Downloading", false);
+                        }
+                    }
+
+                    else
+                    {
+                        string file = FilePath + @"\" + FileName;
+                        string extractPath = FilePath;
+                        string extractRoot = Path.GetFullPath(string.IsNullOrEmpty(extractPath) ? "." : extractPath);
+                        // The trailing separator keeps a sibling folder such as "C:\db2" from passing
+                        // the prefix test for "C:\db".
+                        if (!extractRoot.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                            extractRoot += Path.DirectorySeparatorChar;
+                        using (var archive = ZipFile.OpenRead(file))
+                        {
+                            foreach (var entry in archive.Entries)
+                            {
+                                string destination = Path.GetFullPath(Path.Combine(extractRoot, entry.FullName));
+                                // Entries that would resolve outside the target folder are skipped.
+                                if (!destination.StartsWith(extractRoot, StringComparison.OrdinalIgnoreCase))
+                                    continue;
+                                entry.ExtractToFile(destination, true);
+                            }
+                        }
+                        using (var key = CreateOrOpenSub())
+                        {
+                            // The time taken at the start of the call is stored, so the 24-hour gap is
+                            // measured from the start of the run.
+                            key.SetValue("LastUpdate", last_attempt);
+                            key.SetValue("DownloadCounter", 0);
+                            key.SetValue("Status", "Success");
+                            key.SetValue("Downloading", false);
+                            // Value 1 marks success and 2 marks retries exhausted.
+                            key.SetValue("NotificationValue", 1);
+                        }
+                    }
                 }
-                var fi = new FileInfo(DLFile);
-                // Size in kilobytes, rounded: a 9,400-byte file gives 9 and fails, while 9,500
-                // bytes gives 10 and passes.
-                int dlFileSize = checked((int)Math.Round(fi.Length / (double)1000));
-                // A file under about 10 KB is treated as a failed download rather than a database
-                // archive.
-                if (dlFileSize < 10)
+                catch
                 {
-                    Log.WriteIP2LocationLog("IP2Location download failed.");
                     using (var key = CreateOrOpenSub())
                     {
-                        key.SetValue("DownloadCounter", DownloadCounter);
                         key.SetValue("Status", "Failed");
                         key.SetValue("Downloading", false);
                     }
-                }
-
-                else
-                {
-                    string file = FilePath + @"\" + FileName;
-                    string extractPath = FilePath;
-                    string extractRoot = Path.GetFullPath(string.IsNullOrEmpty(extractPath) ? "." : extractPath);
-                    // The trailing separator keeps a sibling folder such as "C:\db2" from passing
-                    // the prefix test for "C:\db".
-                    if (!extractRoot.EndsWith(Path.DirectorySeparatorChar.ToString()))
-                        extractRoot += Path.DirectorySeparatorChar;
-                    using (var archive = ZipFile.OpenRead(file))
-                    {
-                        foreach (var entry in archive.Entries)
-                        {
-                            string destination = Path.GetFullPath(Path.Combine(extractRoot, entry.FullName));
-                            // Entries that would resolve outside the target folder are skipped.
-                            if (!destination.StartsWith(extractRoot, StringComparison.OrdinalIgnoreCase))
-                                continue;
-                            entry.ExtractToFile(destination, true);
-                        }
-                    }
-                    using (var key = CreateOrOpenSub())
-                    {
-                        // The time taken at the start of the call is stored, so the 24-hour gap is
-                        // measured from the start of the run.
-                        key.SetValue("LastUpdate", last_attempt);
-                        key.SetValue("DownloadCounter", 0);
-                        key.SetValue("Status", "Success");
-                        key.SetValue("Downloading", false);
-                        // Value 1 marks success and 2 marks retries exhausted.
-                        key.SetValue("NotificationValue", 1);
-                    }
+                    throw;
                 }
 
 

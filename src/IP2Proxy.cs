@@ -73,58 +73,71 @@ namespace IP2LocationDownloader
                 {
                     key.SetValue("DownloadCounter", DownloadCounter);
                     // Marked before the download so a later tick skips this job. If anything below
-                    // throws, the flag stays true and later runs are skipped.
+                    // throws, the run is marked Failed and the flag cleared before the exception
+                    // goes on.
                     key.SetValue("Downloading", true);
                 }
-                string DBURL = BaseURL + "?token=" + Token + "&file=" + DBCode;
-                string FileName = DBCode + ".zip";
-                string DLFile = Path.Combine(FilePath, FileName);
-                using (var wc = new WebClient())
+                try
                 {
-                    wc.DownloadFile(DBURL, DLFile);
+                    string DBURL = BaseURL + "?token=" + Token + "&file=" + DBCode;
+                    string FileName = DBCode + ".zip";
+                    string DLFile = Path.Combine(FilePath, FileName);
+                    using (var wc = new WebClient())
+                    {
+                        wc.DownloadFile(DBURL, DLFile);
+                    }
+                    var fi = new FileInfo(DLFile);
+                    // Size in kilobytes, rounded: anything under 9,500 bytes fails the check below.
+                    int dlFileSize = checked((int)Math.Round(fi.Length / (double)1000));
+                    if (dlFileSize < 10)
+                    {
+                        Log.WriteIP2ProxyLog("IP2Proxy download failed.");
+                        using (var key = CreateOrOpenSub())
+                        {
+                            key.SetValue("DownloadCounter", DownloadCounter);
+                            key.SetValue("Status", "Failed");
+                            key.SetValue("Downloading", false);
+                        }
+                    }
+
+                    else
+                    {
+                        string file = FilePath + @"\" + FileName;
+                        string extractPath = FilePath;
+                        string extractRoot = Path.GetFullPath(string.IsNullOrEmpty(extractPath) ? "." : extractPath);
+                        // The trailing separator makes the prefix test below match whole folder names
+                        // only.
+                        if (!extractRoot.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                            extractRoot += Path.DirectorySeparatorChar;
+                        using (var archive = ZipFile.OpenRead(file))
+                        {
+                            foreach (var entry in archive.Entries)
+                            {
+                                string destination = Path.GetFullPath(Path.Combine(extractRoot, entry.FullName));
+                                // Entries that would resolve outside the target folder are skipped.
+                                if (!destination.StartsWith(extractRoot, StringComparison.OrdinalIgnoreCase))
+                                    continue;
+                                entry.ExtractToFile(destination, true);
+                            }
+                        }
+                        using (var key = CreateOrOpenSub())
+                        {
+                            key.SetValue("LastUpdate", last_attempt);
+                            key.SetValue("DownloadCounter", 0);
+                            key.SetValue("Status", "Success");
+                            key.SetValue("Downloading", false);
+                            key.SetValue("NotificationValue", 1);
+                        }
+                    }
                 }
-                var fi = new FileInfo(DLFile);
-                // Size in kilobytes, rounded: anything under 9,500 bytes fails the check below.
-                int dlFileSize = checked((int)Math.Round(fi.Length / (double)1000));
-                if (dlFileSize < 10)
+                catch
                 {
-                    Log.WriteIP2ProxyLog("IP2Proxy download failed.");
                     using (var key = CreateOrOpenSub())
                     {
-                        key.SetValue("DownloadCounter", DownloadCounter);
                         key.SetValue("Status", "Failed");
                         key.SetValue("Downloading", false);
                     }
-                }
-
-                else
-                {
-                    string file = FilePath + @"\" + FileName;
-                    string extractPath = FilePath;
-                    string extractRoot = Path.GetFullPath(string.IsNullOrEmpty(extractPath) ? "." : extractPath);
-                    // The trailing separator makes the prefix test below match whole folder names
-                    // only.
-                    if (!extractRoot.EndsWith(Path.DirectorySeparatorChar.ToString()))
-                        extractRoot += Path.DirectorySeparatorChar;
-                    using (var archive = ZipFile.OpenRead(file))
-                    {
-                        foreach (var entry in archive.Entries)
-                        {
-                            string destination = Path.GetFullPath(Path.Combine(extractRoot, entry.FullName));
-                            // Entries that would resolve outside the target folder are skipped.
-                            if (!destination.StartsWith(extractRoot, StringComparison.OrdinalIgnoreCase))
-                                continue;
-                            entry.ExtractToFile(destination, true);
-                        }
-                    }
-                    using (var key = CreateOrOpenSub())
-                    {
-                        key.SetValue("LastUpdate", last_attempt);
-                        key.SetValue("DownloadCounter", 0);
-                        key.SetValue("Status", "Success");
-                        key.SetValue("Downloading", false);
-                        key.SetValue("NotificationValue", 1);
-                    }
+                    throw;
                 }
 
 

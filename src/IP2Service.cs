@@ -77,10 +77,16 @@ namespace IP2LocationDownloader
             else
             {
                 // Stopped during the update so a long download isn't started again by the next
-                // tick. If Update throws, the timer is not restarted.
+                // tick. It is started again even if Update throws.
                 tmr.Stop();
-                IP2Proxy.Update();
-                tmr.Start();
+                try
+                {
+                    IP2Proxy.Update();
+                }
+                finally
+                {
+                    tmr.Start();
+                }
             }
         }
 
@@ -97,10 +103,16 @@ namespace IP2LocationDownloader
             else
             {
                 // Stopped during the update so a long download isn't started again by the next
-                // tick. If Update throws, the timer is not restarted.
+                // tick. It is started again even if Update throws.
                 tmr2.Stop();
-                IP2Location.Update();
-                tmr2.Start();
+                try
+                {
+                    IP2Location.Update();
+                }
+                finally
+                {
+                    tmr2.Start();
+                }
             }
         }
 

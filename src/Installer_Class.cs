@@ -68,20 +68,23 @@ namespace IP2LocationDownloader
             System.Diagnostics.Process.Start(Path.GetDirectoryName(Context.Parameters["AssemblyPath"]) + @"\IP2LocationDownloader.exe");
             System.Diagnostics.Process.Start(Path.GetDirectoryName(Context.Parameters["AssemblyPath"]) + @"\Read Me.txt");
 
-            using (var key = GetBase().CreateSubKey(basekey, true))
+            using (var hklm = GetBase())
+            using (var key = hklm.CreateSubKey(basekey, true))
             {
                 // Both config flags are reset to false on every commit, including reinstalls over
                 // an existing setup.
                 key.SetValue("IP2LocationConfig", false);
                 key.SetValue("IP2ProxyConfig", false);
             }
-            var sc = new System.ServiceProcess.ServiceController("IP2Location Downloader Service");
-            // A stopped or stopping service is started; in any other state it is stopped instead.
-            if (sc.Status.Equals(System.ServiceProcess.ServiceControllerStatus.Stopped) | sc.Status.Equals(System.ServiceProcess.ServiceControllerStatus.StopPending))
-                sc.Start();
-            else
+            using (var sc = new System.ServiceProcess.ServiceController("IP2Location Downloader Service"))
             {
-                sc.Stop();
+                // A stopped or stopping service is started once it has stopped; in any other state
+                // it is left as it is.
+                if (sc.Status.Equals(System.ServiceProcess.ServiceControllerStatus.Stopped) | sc.Status.Equals(System.ServiceProcess.ServiceControllerStatus.StopPending))
+                {
+                    sc.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped);
+                    sc.Start();
+                }
             }
         }
 

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Threading;
 using Microsoft.Win32;
@@ -16,6 +18,12 @@ namespace IP2LocationDownloader.Tests
 
             public void End() => OnStop();
 
+            /// <summary>Runs the job's tick handler on this thread, as its timer does.</summary>
+            public void Tick(string job) => typeof(IP2Service).GetMethod(job + "Run", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, new object[] { this, null });
+
+            public System.Timers.Timer[] Timers() => typeof(IP2Service).GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+                .Select(field => field.GetValue(this)).OfType<System.Timers.Timer>().ToArray();
+
             /// <summary>
             /// Makes each timer that OnStart set going tick once now, then keep its minute, and
             /// returns when both ticks have ended, so that the registry is not read during a tick.
@@ -23,17 +31,16 @@ namespace IP2LocationDownloader.Tests
             public void TickOnce()
             {
                 var ticked = new CountdownEvent(2);
-                foreach (var field in typeof(IP2Service).GetFields(BindingFlags.NonPublic | BindingFlags.Instance))
-                    if (field.GetValue(this) is System.Timers.Timer timer)
+                foreach (var timer in Timers())
+                {
+                    timer.Elapsed += (sender, e) =>
                     {
-                        timer.Elapsed += (sender, e) =>
-                        {
-                            timer.Interval = 60000;
-                            if (!ticked.IsSet)
-                                ticked.Signal();
-                        };
-                        timer.Interval = 1000;
-                    }
+                        timer.Interval = 60000;
+                        if (!ticked.IsSet)
+                            ticked.Signal();
+                    };
+                    timer.Interval = 1000;
+                }
                 Assert.True(ticked.Wait(TimeSpan.FromSeconds(30)));
             }
         }
@@ -71,6 +78,31 @@ namespace IP2LocationDownloader.Tests
             Assert.Equal("False", Value(job, "Downloading"));
             Assert.False(Downloaded(other));
             Assert.Null(Value(other, "Status"));
+        }
+
+        [Theory]
+        [InlineData("IP2Location")]
+        [InlineData("IP2Proxy")]
+        public void TickWhoseDownloadThrowsLeavesTheJobFreeToRunAgain(string job)
+        {
+            Configure(job);
+            using (var key = Key(job))
+            {
+                key.SetValue("StartService", "True");
+                key.SetValue("Status", "Success");
+                // The stand-in answers 404 outside its prefix, so the download throws.
+                key.SetValue("DownloadURL", Url.Replace("/download/", "/missing/"));
+            }
+            var service = new Service();
+            service.Begin();
+            var thrown = Assert.Throws<TargetInvocationException>(() => service.Tick(job));
+            Assert.IsType<WebException>(thrown.InnerException);
+            Assert.All(service.Timers(), timer => Assert.True(timer.Enabled));
+            service.End();
+
+            Assert.Equal("Failed", Value(job, "Status"));
+            Assert.Equal("False", Value(job, "Downloading"));
+            Assert.Equal("1", Value(job, "DownloadCounter"));
         }
 
         [Fact]
