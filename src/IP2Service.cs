@@ -15,11 +15,11 @@ namespace IP2LocationDownloader
     [DesignerGenerated()]
     public class IP2Service : System.ServiceProcess.ServiceBase
     {
-        private Timer tmr;
-        private Timer tmr2;
+        private Timer proxyTimer;
+        private Timer locationTimer;
         private bool update;
         /// <summary>
-        /// Not read anywhere here; both timers use their own literal interval.
+        /// The interval of both timers: one minute, in milliseconds.
         /// </summary>
         private int minute = 60000;
 
@@ -49,14 +49,14 @@ namespace IP2LocationDownloader
         protected override void OnStart(string[] args)
         {
             // Timer raises Elapsed on a thread-pool thread, so both jobs can run at the same time.
-            tmr = new Timer();
-            tmr.Interval = 60000.0;
-            tmr2 = new Timer();
-            tmr2.Interval = 60000.0;
-            tmr2.Elapsed += IP2LocationRun;
-            tmr.Elapsed += IP2ProxyRun;
-            tmr.Enabled = true;
-            tmr2.Enabled = true;
+            proxyTimer = new Timer();
+            proxyTimer.Interval = minute;
+            locationTimer = new Timer();
+            locationTimer.Interval = minute;
+            locationTimer.Elapsed += IP2LocationRun;
+            proxyTimer.Elapsed += IP2ProxyRun;
+            proxyTimer.Enabled = true;
+            locationTimer.Enabled = true;
             Log.WriteIP2LocationLog("Starting IP2Location timer.");
             Log.WriteIP2ProxyLog("Starting IP2Proxy timer.");
         }
@@ -65,11 +65,11 @@ namespace IP2LocationDownloader
         {
             bool ConfigStart = false;
 
-            using (var key2 = CreateOrOpenSubIP2Proxy())
+            using (var key = CreateOrOpenSubIP2Proxy())
             {
                 // A missing StartService value counts as false; any other value goes through
                 // Conversions.ToBoolean.
-                ConfigStart = Conversions.ToBoolean(Interaction.IIf(key2.GetValue("StartService") == null, false, RuntimeHelpers.GetObjectValue(key2.GetValue("StartService"))));
+                ConfigStart = Conversions.ToBoolean(Interaction.IIf(key.GetValue("StartService") == null, false, RuntimeHelpers.GetObjectValue(key.GetValue("StartService"))));
             }
             if (!ConfigStart)
             {
@@ -78,14 +78,14 @@ namespace IP2LocationDownloader
             {
                 // Stopped during the update so a long download isn't started again by the next
                 // tick. It is started again even if Update throws.
-                tmr.Stop();
+                proxyTimer.Stop();
                 try
                 {
                     IP2Proxy.Update();
                 }
                 finally
                 {
-                    tmr.Start();
+                    proxyTimer.Start();
                 }
             }
         }
@@ -104,14 +104,14 @@ namespace IP2LocationDownloader
             {
                 // Stopped during the update so a long download isn't started again by the next
                 // tick. It is started again even if Update throws.
-                tmr2.Stop();
+                locationTimer.Stop();
                 try
                 {
                     IP2Location.Update();
                 }
                 finally
                 {
-                    tmr2.Start();
+                    locationTimer.Start();
                 }
             }
         }
@@ -119,8 +119,8 @@ namespace IP2LocationDownloader
         protected override void OnStop()
         {
             // Disabling stops later ticks, but an update already running is not interrupted.
-            tmr.Enabled = false;
-            tmr2.Enabled = false;
+            proxyTimer.Enabled = false;
+            locationTimer.Enabled = false;
             Log.WriteIP2LocationLog("Stopping IP2Location timer.");
             Log.WriteIP2ProxyLog("Stopping IP2Proxy timer.");
         }
