@@ -42,9 +42,9 @@ namespace IP2LocationDownloader
             string Token;
             string DBCode;
             string FilePath;
-            string UpTime;
+            string UpdateTime;
             string BaseURL;
-            string UpDay;
+            string UpdateDay;
             using (var key = CreateOrOpenSub())
             {
                 // Conversions turn a missing value into 0, a minimum date or false; the ToString
@@ -56,16 +56,16 @@ namespace IP2LocationDownloader
                 Token = key.GetValue("DownloadToken").ToString();
                 DBCode = key.GetValue("DatabaseCode").ToString();
                 FilePath = key.GetValue("FilePath").ToString();
-                UpTime = key.GetValue("UpdateTime").ToString();
+                UpdateTime = key.GetValue("UpdateTime").ToString();
                 BaseURL = key.GetValue("DownloadURL", "https://www.ip2location.com/download/").ToString();
                 // Padded to two digits so the day matches the "dd" format below, e.g. 5 becomes
                 // "05".
-                UpDay = key.GetValue("UpdateDay").ToString().PadLeft(2, '0');
+                UpdateDay = key.GetValue("UpdateDay").ToString().PadLeft(2, '0');
             }
             // Runs only on the configured day of the month, at or after the HH:mm time, when no
             // download is in progress and at least 24 hours after the last success; the string
             // compare works because both times are zero-padded.
-            if (Downloading || Operators.CompareString(DateTime.Now.ToString("dd"), UpDay, false) != 0 || Operators.CompareString(DateTime.Now.ToString("HH:mm"), UpTime, false) < 0 || (DateTime.Now - LastUpdate).TotalHours < 24d)
+            if (Downloading || Operators.CompareString(DateTime.Now.ToString("dd"), UpdateDay, false) != 0 || Operators.CompareString(DateTime.Now.ToString("HH:mm"), UpdateTime, false) < 0 || (DateTime.Now - LastUpdate).TotalHours < 24d)
             {
                 return;
             }            

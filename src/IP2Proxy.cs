@@ -42,7 +42,7 @@ namespace IP2LocationDownloader
             string Token;
             string DBCode;
             string FilePath;
-            string UpTime;
+            string UpdateTime;
             string BaseURL;
             using (var key = CreateOrOpenSub())
             {
@@ -53,14 +53,14 @@ namespace IP2LocationDownloader
                 Token = key.GetValue("DownloadToken").ToString();
                 DBCode = key.GetValue("DatabaseCode").ToString();
                 FilePath = key.GetValue("FilePath").ToString();
-                UpTime = key.GetValue("UpdateTime").ToString();
+                UpdateTime = key.GetValue("UpdateTime").ToString();
                 BaseURL = key.GetValue("DownloadURL", "https://www.ip2location.com/download/").ToString();
             }
             // Skips the run when a download is in progress or it is before UpdateTime. Past
             // UpdateTime it also skips if the last status was Success and under 24 hours have
             // passed. At exactly UpdateTime neither time condition holds, so the run proceeds.
-            if (Downloading || Operators.CompareString(DateTime.Now.ToString("HH:mm"), UpTime, false) < 0 
-                            || Operators.CompareString(DateTime.Now.ToString("HH:mm"), UpTime, false) > 0 
+            if (Downloading || Operators.CompareString(DateTime.Now.ToString("HH:mm"), UpdateTime, false) < 0 
+                            || Operators.CompareString(DateTime.Now.ToString("HH:mm"), UpdateTime, false) > 0 
                                && Operators.CompareString(CurrentStatus, "Success", false) == 0 
                                && (DateTime.Now - LastUpdate).TotalHours < 24d)
                 return;
