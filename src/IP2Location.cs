@@ -92,7 +92,7 @@ namespace IP2LocationDownloader
                     var fi = new FileInfo(DLFile);
                     // Size in kilobytes, rounded: a 9,400-byte file gives 9 and fails, while 9,500
                     // bytes gives 10 and passes.
-                    int dlFileSize = checked((int)Math.Round(fi.Length / (double)1000));
+                    int dlFileSize = checked((int)Math.Round(fi.Length / 1000d));
                     // A file under about 10 KB is treated as a failed download rather than a database
                     // archive.
                     if (dlFileSize < 10)
@@ -109,8 +109,7 @@ namespace IP2LocationDownloader
                     else
                     {
                         string file = FilePath + @"\" + FileName;
-                        string extractPath = FilePath;
-                        string extractRoot = Path.GetFullPath(string.IsNullOrEmpty(extractPath) ? "." : extractPath);
+                        string extractRoot = Path.GetFullPath(string.IsNullOrEmpty(FilePath) ? "." : FilePath);
                         // The trailing separator keeps a sibling folder such as "C:\db2" from passing
                         // the prefix test for "C:\db".
                         if (!extractRoot.EndsWith(Path.DirectorySeparatorChar.ToString()))

@@ -88,7 +88,7 @@ namespace IP2LocationDownloader
                     }
                     var fi = new FileInfo(DLFile);
                     // Size in kilobytes, rounded: anything under 9,500 bytes fails the check below.
-                    int dlFileSize = checked((int)Math.Round(fi.Length / (double)1000));
+                    int dlFileSize = checked((int)Math.Round(fi.Length / 1000d));
                     if (dlFileSize < 10)
                     {
                         Log.WriteIP2ProxyLog("IP2Proxy download failed.");
@@ -103,8 +103,7 @@ namespace IP2LocationDownloader
                     else
                     {
                         string file = FilePath + @"\" + FileName;
-                        string extractPath = FilePath;
-                        string extractRoot = Path.GetFullPath(string.IsNullOrEmpty(extractPath) ? "." : extractPath);
+                        string extractRoot = Path.GetFullPath(string.IsNullOrEmpty(FilePath) ? "." : FilePath);
                         // The trailing separator makes the prefix test below match whole folder names
                         // only.
                         if (!extractRoot.EndsWith(Path.DirectorySeparatorChar.ToString()))
